@@ -377,7 +377,6 @@ internal static class Program
             return 0;
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
         Application.Run(new MainForm());
         return 0;
     }
@@ -407,7 +406,7 @@ internal static class Program
     {
         System.IO.Directory.CreateDirectory(InstallDir);
         string installed = System.IO.Path.Combine(InstallDir, "CplSend.exe");
-        string current = Environment.ProcessPath;
+        string current = Application.ExecutablePath;
         if (string.IsNullOrEmpty(current))
             return true;
         if (string.Equals(System.IO.Path.GetFullPath(current), System.IO.Path.GetFullPath(installed), StringComparison.OrdinalIgnoreCase))
