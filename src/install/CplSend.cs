@@ -345,9 +345,9 @@ internal static class SendLog
     {
         try
         {
-            System.IO.Directory.CreateDirectory("C:\\Technician App");
+            System.IO.Directory.CreateDirectory(Program.InstallDir);
             System.IO.File.AppendAllText(
-                "C:\\Technician App\\cplsend.log",
+                System.IO.Path.Combine(Program.InstallDir, "cplsend.log"),
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff ") + text + "\r\n");
         }
         catch
@@ -358,7 +358,9 @@ internal static class SendLog
 
 internal static class Program
 {
-    const string InstallDir = "C:\\Technician App";
+    public static readonly string InstallDir = Environment.OSVersion.Platform == PlatformID.Win32NT
+        ? "C:\\Technician App"
+        : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Technician App");
 
     [STAThread]
     static int Main(string[] args)
