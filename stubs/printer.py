@@ -3,7 +3,7 @@
 CplSend can be run without one. It serves a raw pseudo-terminal linked at LINK (default
 /dev/usb/lp0, the node that UsbPrinter.Find lists off Windows), prints each CPL line it
 receives, and answers the query lines from its own state."""
-import argparse, os, pty, select, signal, sys, tty
+import argparse, os, pty, signal, sys, tty
 
 
 def answer(line, state):
@@ -44,7 +44,6 @@ def main():
     pending = b""
     try:
         while True:
-            select.select([master], [], [])
             pending += os.read(master, 4096)
             *lines, pending = pending.replace(b"\r", b"\n").split(b"\n")
             reply = b""
