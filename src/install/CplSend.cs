@@ -42,13 +42,13 @@ internal static class CplBytes
 
     public static int Check()
     {
-        byte[] ok = ToSendBytes("! 0 0 0 0\nEND");
+        byte[] sent = ToSendBytes("! 0 0 0 0\nEND");
         byte[] want = { 0x21, 0x20, 0x30, 0x20, 0x30, 0x20, 0x30, 0x20, 0x30, 0x0A, 0x45, 0x4E, 0x44 };
-        if (ok.Length != want.Length)
+        if (sent.Length != want.Length)
             return 1;
         for (int k = 0; k < want.Length; k++)
         {
-            if (ok[k] != want[k])
+            if (sent[k] != want[k])
                 return 1;
         }
         byte[] print = ToWireBytes("!PRINT TESTLABEL");
@@ -56,20 +56,20 @@ internal static class CplBytes
             return 1;
         if (print[0] != 0x21 || print[15] != 0x4C)
             return 1;
-        byte[] print1 = ToWireBytes("!PRINT TESTLABEL\r");
-        if (print1.Length != 17 || print1[16] != 0x0D)
+        byte[] printWithCr = ToWireBytes("!PRINT TESTLABEL\r");
+        if (printWithCr.Length != 17 || printWithCr[16] != 0x0D)
             return 1;
         if (WaitsForReply("!PRINT TESTLABEL"))
             return 1;
         if (!WaitsForReply("!SHOW MODELNUMBER"))
             return 1;
         byte[] cal = CalibrateCommand();
-        byte[] want1 = ToSendBytes("!! 0 0 0 0\n! 0 0 0 0\nV INDEX SETTING CALIBRATE\nEND\n");
-        if (cal.Length != want1.Length || cal[cal.Length - 1] != 0x0A)
+        byte[] wantCalibrate = ToSendBytes("!! 0 0 0 0\n! 0 0 0 0\nV INDEX SETTING CALIBRATE\nEND\n");
+        if (cal.Length != wantCalibrate.Length || cal[cal.Length - 1] != 0x0A)
             return 1;
-        for (int k = 0; k < want1.Length; k++)
+        for (int k = 0; k < wantCalibrate.Length; k++)
         {
-            if (cal[k] != want1[k])
+            if (cal[k] != wantCalibrate[k])
                 return 1;
         }
         if (!HasC3P(new byte[] { 0x43, 0x33, 0x50 }))
