@@ -309,10 +309,9 @@ internal sealed class MainForm : Form
                 return;
             }
             byte[] wire = CplBytes.ToWireBytes(cpl.Text);
-            bool wait = CplBytes.WaitsForReply(cpl.Text);
             SendLog.Line("write " + wire.Length + " " + BitConverter.ToString(wire));
             usb.Write(wire);
-            if (!wait)
+            if (!CplBytes.WaitsForReply(cpl.Text))
             {
                 SendLog.Line("print sent");
                 reply.Text = "sent";
