@@ -428,10 +428,10 @@ internal static class Program
             return true;
         }
         Version mine = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-        Version storedVer = null;
+        Version installedVersion = null;
         if (System.IO.File.Exists(installed))
-            Version.TryParse(System.Diagnostics.FileVersionInfo.GetVersionInfo(installed).FileVersion, out storedVer);
-        if (ReplaceInstall(mine, storedVer))
+            Version.TryParse(System.Diagnostics.FileVersionInfo.GetVersionInfo(installed).FileVersion, out installedVersion);
+        if (ReplaceInstall(mine, installedVersion))
         {
             try
             {
